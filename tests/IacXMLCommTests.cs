@@ -12,23 +12,19 @@ namespace TalreVik.Tests
             Assert.Equal("1.0.1", new IacXMLComm().GetIacWrprVersionNum());
         }
 
+        /// <summary>
+        /// The device callbacks are tested through the stand-in service in ServiceTests.
+        /// </summary>
         [Fact]
-        public void Callbacks_SetTheirPropertiesAndRaisePropertyChanged()
+        public void OnNewData_SetsXmlDataStringAndRaisesPropertyChanged()
         {
             var iac = new IacCommModel();
             var names = new List<string>();
             iac.PropertyChanged += (sender, e) => names.Add(e.PropertyName);
 
             iac.OnNewData("<session/>");
-            iac.OnDeviceConnected("SN-1001", "Audiometer");
-            Assert.Equal(new[] { "<session/>", "Audiometer", "SN-1001" }, new[] { iac.XmlDataString, iac.DeviceType, iac.SerialNumber });
-            Assert.True(iac.ConnectedState);
-
-            iac.OnDeviceDisconnected();
-            Assert.Equal(new[] { "", "" }, new[] { iac.DeviceType, iac.SerialNumber });
-            Assert.False(iac.ConnectedState);
-            Assert.Equal(new[] { "XmlDataString", "DeviceType", "SerialNumber", "ConnectedState",
-                "DeviceType", "SerialNumber", "ConnectedState" }, names);
+            Assert.Equal("<session/>", iac.XmlDataString);
+            Assert.Equal(new[] { "XmlDataString" }, names);
         }
     }
 }
