@@ -55,6 +55,10 @@ namespace LorneNor
         private Guid clientId;
 
         private bool connectedState;
+        /// <summary>
+        /// True once Register has reached the server, so Disconnect_IacPipe knows to unregister.
+        /// </summary>
+        private bool registered;
         private string device;
         private string serialNum;
 
@@ -70,7 +74,8 @@ namespace LorneNor
 
         /// <summary>
         /// Set from IsConnected during Register, true by OnDeviceConnected, false on either
-        /// disconnect path; callers test it right after Connect_IacPipe.
+        /// disconnect path or a failed RequestData or ClearSession; callers test it right after
+        /// Connect_IacPipe.
         /// </summary>
         public bool ConnectedState
         {
@@ -157,8 +162,8 @@ namespace LorneNor
             try
             {
                 // Errors are shown in a message box and not rethrown, so the teardown below always
-                // runs.
-                channel.Unregister(clientId);
+                // runs. A client whose Register never reached the server has nothing to unregister.
+                if (registered) channel.Unregister(clientId);
             }
             catch (Exception ex)
             {
@@ -170,8 +175,10 @@ namespace LorneNor
             }
 
             clientHost.Close();
+            factory.Close();
 
             // Cached values are cleared even when Unregister failed.
+            registered = false;
             DeviceType = "";
             SerialNumber = "";
             ConnectedState = false;
@@ -190,6 +197,8 @@ namespace LorneNor
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString());
+                // Tells GetIacXML that no data will come.
+                ConnectedState = false;
             }
             finally
             {
@@ -209,6 +218,8 @@ namespace LorneNor
             catch (Exception ex)
             {
                 MessageBox.Show(ex.ToString());
+                // Tells ClearIacXML that the session was not cleared.
+                ConnectedState = false;
             }
             finally
             {
@@ -226,6 +237,7 @@ namespace LorneNor
                 // keeps its earlier value (false on a new instance), which callers read as no
                 // connection.
                 channel.Register(client);
+                registered = true;
 
                 ConnectedState = channel.IsConnected();
                 DeviceType = channel.GetInstrumentType();

@@ -54,6 +54,13 @@ namespace TalreVik
             {
                 iac.RequestData_IacPipe();
 
+                // A failed request leaves ConnectedState false, so no data will come.
+                if (iac.ConnectedState == false)
+                {
+                    blnValidRun = false;
+                    strIAC_Result = "err:No Connection";
+                }
+
                 stopwatch.Reset();
                 stopwatch.Start();
 
@@ -89,6 +96,7 @@ namespace TalreVik
             else 
             { 
                 strIAC_Result = "err:No Connection";
+                iac.Disconnect_IacPipe();
             }
 
             return strIAC_Result;
@@ -107,8 +115,8 @@ namespace TalreVik
             if (iac.ConnectedState == true)
             {
                 iac.ClearSession_IacPipe();
-                // Nothing in this method sets ConnectedState, so it only turns false if a
-                // device-disconnected callback arrives during ClearSession, giving "err:No Clear".
+                // ConnectedState turns false if ClearSession fails or a device-disconnected callback
+                // arrives during it, giving "err:No Clear".
                 if (iac.ConnectedState == true)
                 {
                     strIAC_Result = "";
@@ -123,6 +131,7 @@ namespace TalreVik
             else 
             { 
                 strIAC_Result = "err:No Connection"; 
+                iac.Disconnect_IacPipe();
             }
 
             return strIAC_Result;
@@ -147,6 +156,7 @@ namespace TalreVik
                 // No connection is reported as an empty string, which callers cannot tell apart
                 // from an empty device type.
                 strIAC_Result = ""; 
+                iac.Disconnect_IacPipe();
             }
 
             return strIAC_Result;
@@ -169,6 +179,7 @@ namespace TalreVik
             else 
             { 
                 strIAC_Result = ""; 
+                iac.Disconnect_IacPipe();
             }
 
             return strIAC_Result;

@@ -157,6 +157,11 @@ namespace System.ServiceModel
             return (TChannel)new Channel(pipeName).GetTransparentProxy();
         }
 
+        /// <summary>
+        /// Holds no pipe to release, since each call connects on its own.
+        /// </summary>
+        public void Close() { }
+
         class Channel : RealProxy, IRemotingTypeInfo
         {
             readonly string pipeName;
