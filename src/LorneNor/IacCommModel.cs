@@ -67,9 +67,9 @@ namespace LorneNor
             // Lock-free add: combines the new handler with a snapshot and publishes it with
             // CompareExchange only if the field still holds that snapshot, retrying otherwise, so
             // concurrent subscriptions are not lost.
-            add { PropertyChangedEventHandler handler = changed; PropertyChangedEventHandler oldHander; do { oldHander = handler; PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)Delegate.Combine(oldHander, value); handler = System.Threading.Interlocked.CompareExchange(ref changed, newHandler, oldHander); } while (handler != oldHander); }
+            add { PropertyChangedEventHandler handler = changed; PropertyChangedEventHandler oldHandler; do { oldHandler = handler; PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)Delegate.Combine(oldHandler, value); handler = System.Threading.Interlocked.CompareExchange(ref changed, newHandler, oldHandler); } while (handler != oldHandler); }
             // Same compare-and-retry loop as add, using Delegate.Remove.
-            remove { PropertyChangedEventHandler handler = changed; PropertyChangedEventHandler oldHander; do { oldHander = handler; PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)Delegate.Remove(oldHander, value); handler = System.Threading.Interlocked.CompareExchange(ref changed, newHandler, oldHander); } while (handler != oldHander); }
+            remove { PropertyChangedEventHandler handler = changed; PropertyChangedEventHandler oldHandler; do { oldHandler = handler; PropertyChangedEventHandler newHandler = (PropertyChangedEventHandler)Delegate.Remove(oldHandler, value); handler = System.Threading.Interlocked.CompareExchange(ref changed, newHandler, oldHandler); } while (handler != oldHandler); }
         }
 
         /// <summary>
